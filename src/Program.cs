@@ -14,7 +14,9 @@ namespace SQL_Del_Win_authentication
 			}
 			catch (ObjectDisposedException)
 			{
-				// Mono reaches for the handle of the minimized form after Form1_Load has closed it.
+				// Mono reaches for the handle of the minimized form after Form1_Load has closed it;
+				// DoEvents takes the quit message that the broken-off run left in the queue.
+				Application.DoEvents();
 			}
 		}
 	}
