@@ -94,13 +94,14 @@ namespace SqlServer
 			if (type == 0x10)
 			{
 				// LOGIN7: user name and password at payload offsets 40 and 44, the password scrambled
-				for (int i = Offset(message, 44); i < Offset(message, 44) + 2 * Offset(message, 46); i++)
+				int at = Offset(message, 44), length = 2 * Offset(message, 46);
+				for (int i = at; i < at + length; i++)
 				{
 					int b = message[i] ^ 0xA5;
 					message[i] = (byte)(b << 4 | b >> 4);
 				}
 				string user = Encoding.Unicode.GetString(message, Offset(message, 40), 2 * Offset(message, 42));
-				if (user == "sa" && Encoding.Unicode.GetString(message, Offset(message, 44), 2 * Offset(message, 46)) == Password)
+				if (user == "sa" && Encoding.Unicode.GetString(message, at, length) == Password)
 					writer.Write(new byte[] { 0xAD, 0x0A, 0, 1, 0x74, 0, 0, 4, 0, 0x0E, 0, 3, 0xE8 });
 				else
 					error = Error(writer, 18456, 14, "Login failed for user '" + user + "'.");
