@@ -123,11 +123,11 @@ namespace SQL_Del_Win_authentication
 				string userName = System.Environment.UserName;
 				cn.Open();
 				//COMMAND発行
-				string useDataBaseSQL = 
+				string dropLoginSQL = 
 					"DROP LOGIN [" + (hostName + "\\" + userName).Replace("]", "]]") + "]";
 				// The login name is bracket-quoted with any ] doubled so it stays one identifier;
 				// host PC01 and user taro give [PC01\taro].
-				SqlCommand cmd = new SqlCommand(useDataBaseSQL, cn);
+				SqlCommand cmd = new SqlCommand(dropLoginSQL, cn);
 				cmd.ExecuteNonQuery();
 				cmd.Dispose();
 			}
@@ -158,9 +158,9 @@ namespace SQL_Del_Win_authentication
 			{
 				cn.Open();
 				//COMMAND発行
-				string useDataBaseSQL = 
+				string dropLoginSQL = 
 					 "DROP LOGIN [BUILTIN\\Users]";
-				SqlCommand cmd = new SqlCommand(useDataBaseSQL, cn);
+				SqlCommand cmd = new SqlCommand(dropLoginSQL, cn);
 				cmd.ExecuteNonQuery();
 				cmd.Dispose();
 			}
