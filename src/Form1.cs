@@ -193,7 +193,7 @@ namespace SQL_Del_Win_authentication
 			string userIdPasswordConnection=string.Empty;
 			string mdserverInstance =string.Empty;
 
-			userIdPasswordConnection = "User ID=sa;Password=<SA_PASSWORD>";
+			userIdPasswordConnection = SQLSERVERLOGIN + PasswardSQLServer;
 			m_DataBaseName = SQLSERVERDATABASE;
 			mdserverInstance = SQLSERVERINSTANCE;
 
